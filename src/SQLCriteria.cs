@@ -56,7 +56,7 @@ namespace DBMapper
 			// A single criterion yields its text with the parameter @arg bound to its value.
 			if (type_ == Types.Single)
 			{
-				return new SQLCommand(query_, values_);
+				return new SQLCommand().AppendParameters(query_, values_, "");
 			}
 			else
 			{
@@ -72,7 +72,7 @@ namespace DBMapper
 							command.Append((type_ == Types.And) ? "AND" : "OR");
 						// Only query_ and values_ of each child are read, so a nested AND/OR child
 						// adds nothing.
-						command.AppendDictionary(c.query_, c.values_);
+						command.AppendParameters(c.query_, c.values_);
 						i++;
 					}
 					command.Append(")");
@@ -99,7 +99,7 @@ namespace DBMapper
 			{
 				criteria.query_ = string.Format("{0} {1} @arg", field, GetOperator(op));
 				// Every single criterion uses the same argument name arg; joining several relies
-				// on AppendDictionary to keep them apart.
+				// on AppendParameters to keep them apart.
 				criteria.values_["arg"] = value;
 			}
 			return criteria;

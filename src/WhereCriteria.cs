@@ -6,6 +6,13 @@ using System.Linq.Expressions;
 namespace DBMapper
 {
 	/// <summary>
+	/// A where criteria, or a group of them
+	/// </summary>
+	public interface IWhereCriteria
+	{
+	}
+
+	/// <summary>
 	/// Where Criteria
 	/// </summary>
 	public class WhereCriteria : IWhereCriteria
