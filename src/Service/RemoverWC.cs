@@ -56,7 +56,7 @@ namespace DBMapper.Service
         }
          public static void Delete<T>(IDbConnection conn, IDbTransaction tran, SQLQuery<T> query) where T : new()
         {
-
+            SQLCommandFactory.Current.Delete(query).CreateCommand(conn, tran).ExecuteNonQuery();
         }
 
     }
