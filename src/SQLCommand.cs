@@ -106,8 +106,6 @@ namespace DBMapper
 		{
 			// Without a connection, Connector.Current supplies the connection and its transaction;
 			// the given transaction is then ignored.
-			if (conn == null&& Connector.Current != null)
-				conn = Connector.Current.Connection;
 			if (conn == null)
 			{
 				conn = Connector.Current.Connection;
@@ -138,8 +136,6 @@ namespace DBMapper
 		/// </summary>
 		public IDbCommand CreateCommand(IDbConnection conn = null, IDbTransaction tran = null)
 		{
-			if (conn == null && Connector.Current != null)
-				conn = Connector.Current.Connection;
 			if (conn == null)
 			{				
 				conn = Connector.Current.Connection;
