@@ -26,6 +26,7 @@ namespace DBMapper
         }
         protected void Add(MappedProperty pm)
         {
+            isIndexed = false;
             columns.Add(pm);
         }
 
@@ -58,8 +59,8 @@ namespace DBMapper
         public void MapFrom<PARENT>() where PARENT : new()
         {
             var parentMap = MapStorage.Get<PARENT>();
-            // Copies the parent's case setting; DefaultValue is not copied, so IsDefaultValue
-            // reports differently for identity columns.
+            // Copies the parent's case setting; an identity column gets the default of T's own
+            // property type.
             CaseInvariant(parentMap.fieldsCaseInvariant);
             var cols = parentMap.Columns;
             foreach (var pm in cols)
@@ -75,15 +76,16 @@ namespace DBMapper
                         IsGenerated = pm.IsGenerated,
                         IsIdentity = pm.IsIdentity
                     };
+                    if (newMap.IsIdentity)
+                        newMap.Identity();
                     Add(newMap);
                 }
             }
 
             foreach (var ui in MapStorage.Get<PARENT>().UniqueIndexes)
             {
-                // An unmatched name gives a null entry, not a shorter list, so the count check
-                // passes and GetByPropertyName then throws on the null.
-                var properties = ui.Select(i => typeof(T).GetProperty(i.Property.Name)).ToList();
+                // An index with a property missing on T is skipped.
+                var properties = ui.Select(i => typeof(T).GetProperty(i.Property.Name)).Where(p => p != null).ToList();
                 if (properties.Count == ui.Length)
                     AddUniqueIndex(properties);
             }
