@@ -89,7 +89,7 @@ namespace DBMapper.Tests
         {
             Connector.Current = connector;
             Exec(@"DROP TABLE IF EXISTS person, pet, stock;
-                CREATE TABLE person (Id INT AUTO_INCREMENT PRIMARY KEY, Name VARCHAR(50) NOT NULL, Age INT NULL, Active BOOL NOT NULL);
+                CREATE TABLE person (Id INT AUTO_INCREMENT PRIMARY KEY, Name VARCHAR(50) NOT NULL, Age INT NULL, Active BOOL NOT NULL DEFAULT 0);
                 CREATE TABLE pet (Id INT AUTO_INCREMENT PRIMARY KEY, OwnerId INT NOT NULL, pet_name VARCHAR(50), Kind INT NOT NULL);
                 CREATE TABLE stock (Id INT AUTO_INCREMENT PRIMARY KEY, Code VARCHAR(20) NOT NULL UNIQUE, Amount INT NOT NULL);
                 INSERT INTO person (Name, Age, Active) VALUES ('Ann', 30, 1), ('Bob', 40, 0), ('Cid', NULL, 1), ('Dan', 25, 1);

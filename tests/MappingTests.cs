@@ -6,7 +6,7 @@ namespace DBMapper.Tests
 {
     public class Employee
     {
-        public int? Id { get; set; }
+        public int Id { get; set; }
         public string Name { get; set; }
         public decimal Salary { get; set; }
     }
@@ -17,6 +17,36 @@ namespace DBMapper.Tests
         {
             Table("person");
             MapFrom<Person>();
+        }
+    }
+
+    public class StockView
+    {
+        public int Id { get; set; }
+        public string Code { get; set; }
+        public string Place { get; set; }
+    }
+
+    public class StockViewMap : BaseMap<StockView>
+    {
+        public StockViewMap()
+        {
+            MapFrom<Stock>();
+            MapAll();
+        }
+    }
+
+    public class StockTotal
+    {
+        public int Id { get; set; }
+        public int Amount { get; set; }
+    }
+
+    public class StockTotalMap : BaseMap<StockTotal>
+    {
+        public StockTotalMap()
+        {
+            MapFrom<Stock>();
         }
     }
 
@@ -65,11 +95,6 @@ namespace DBMapper.Tests
             Assert.False(MapStorage.IsMapped(typeof(Unmapped)));
             Assert.Equal("Map Class UnmappedMap is not found", Assert.Throws<Exception>(() => MapStorage.Get(typeof(Unmapped))).Message);
 
-            var employee = BaseReadFacade<Employee>.Reader.List(new SQLQuery<Employee>().Where(e => e.Name == "Bob")).Single();
-            Assert.Equal(2, employee.Id);
-            Assert.Equal(new[] { "Id", "Name" }, MapStorage.Get<Employee>().Columns.Select(c => c.ColumnName));
-            Assert.True(MapStorage.Get<Employee>().GetByPropertyName("Id").IsIdentity);
-
             Assert.Equal("note", MapStorage.Table<Note>());
             MapStorage.OverrideMapping(typeof(Note), typeof(NoteArchiveMap));
             Assert.Equal("note_archive", MapStorage.Table<Note>());
@@ -77,9 +102,26 @@ namespace DBMapper.Tests
         }
 
         [Fact]
+        public void MapFromCopiesTheParentsColumnsAndIndexes()
+        {
+            Assert.Equal(new[] { "Id", "Name" }, MapStorage.Get<Employee>().Columns.Select(c => c.ColumnName));
+            Assert.Equal(2, BaseReadFacade<Employee>.Reader.List(new SQLQuery<Employee>().Where(e => e.Name == "Bob")).Single().Id);
+            var eve = new Employee { Name = "Eve" };
+            BaseFacade<Employee>.Instance.Save(eve);
+            Assert.Equal(5, eve.Id);
+
+            var view = MapStorage.Get<StockView>();
+            Assert.Equal("Code", view.UniqueIndexes.Single().Single().ColumnName);
+            Assert.Same(view.GetByPropertyName("Place"), view.GetByColumnName("place"));
+            Assert.Empty(MapStorage.Get<StockTotal>().UniqueIndexes);
+            Assert.Equal(new[] { "Id", "Amount" }, MapStorage.Get<StockTotal>().Columns.Select(c => c.ColumnName));
+        }
+
+        [Fact]
         public void GetDynamicTableRewritesTableNames()
         {
             Exec("CREATE TABLE old_person LIKE person; INSERT INTO old_person (Name, Active) VALUES ('Old', 1)");
+            Assert.Equal("Old", BaseReadFacade<Person>.Reader.List(new SQLQuery<Person>("old_person")).Single().Name);
             SQLCommand.GetDynamicTable = table => "old_" + table;
             try
             {
