@@ -315,9 +315,10 @@ namespace DBMapper
             {
                 var b = (BinaryExpression)e;
                 dbQuery.Append("(");
-                if (IsNull(b.Left) || IsNull(b.Right))
+                bool rightIsNull = IsNull(b.Right);
+                if (rightIsNull || IsNull(b.Left))
                 {
-                    AppendExpression(dbQuery, IsNull(b.Right) ? b.Left : b.Right, queries, aliases, false);
+                    AppendExpression(dbQuery, rightIsNull ? b.Left : b.Right, queries, aliases, false);
                     dbQuery.Append(e.NodeType == ExpressionType.Equal ? "IS NULL" : "IS NOT NULL");
                 }
                 else
