@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 
 namespace DBMapper
 {
@@ -31,11 +32,15 @@ namespace DBMapper
 			else if (value.GetType() == typeof(string))
 				return string.Format("'{0}'", (value as string).Replace("\\", "\\\\").Replace("'", "''"));
 			else if (value.GetType() == typeof(DateTime))
-				return string.Format("'{0}'", ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss"));
+				return string.Format("'{0}'", ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
 			else if (value.GetType() == typeof(DateTime?))
-				return string.Format("'{0}'", ((DateTime?)value).Value.ToString("yyyy-MM-dd HH:mm:ss"));
+				return string.Format("'{0}'", ((DateTime?)value).Value.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
+			else if (value is Guid || value is char)
+				return Value(value.ToString());
+			else if (value is Enum)
+				return ((Enum)value).ToString("D");
 			else
-				return string.Format("{0}", value);
+				return string.Format(CultureInfo.InvariantCulture, "{0}", value);
 		}
 
 		private Dictionary<Type, DbType> typeMapping = null;

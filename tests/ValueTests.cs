@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using Xunit;
 
 namespace DBMapper.Tests
@@ -15,6 +16,20 @@ namespace DBMapper.Tests
             Assert.Equal("'AQID'", converter.Value(new byte[] { 1, 2, 3 }));
             Assert.Equal("'2026-01-02 03:04:05'", converter.Value(new DateTime(2026, 1, 2, 3, 4, 5)));
             Assert.Equal("42", converter.Value(42));
+            Assert.Equal("'00000000-0000-0000-0000-000000000001'", converter.Value(new Guid("00000000-0000-0000-0000-000000000001")));
+            Assert.Equal("''''", converter.Value('\''));
+            Assert.Equal("1", converter.Value(Kind.Dog));
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("fa-IR");
+            try
+            {
+                Assert.Equal("1.5", converter.Value(1.5m));
+                Assert.Equal("'2026-01-02 03:04:05'", converter.Value((DateTime?)new DateTime(2026, 1, 2, 3, 4, 5)));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             foreach (Func<object, DbType> getDBType in new Func<object, DbType>[] { converter.GetDBType, DataTypeConverter.Current.GetDBType })
             {
