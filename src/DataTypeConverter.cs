@@ -10,11 +10,13 @@ namespace DBMapper
     public class StandardDataTypeMapper : DataTypeConverter
     {
         private Dictionary<Type, DbType> typeMapping = null;
+        private readonly object typeMappingLock = new object();
         /// <summary>
-        /// Built lazily on first use; it is not synchronized across threads.
+        /// Built lazily on first use, under a lock, so no thread reads it half-filled.
         /// </summary>
         private void initMapping()
         {
+            lock (typeMappingLock)
             if (typeMapping == null)
             {
                 typeMapping = new Dictionary<Type, DbType>();

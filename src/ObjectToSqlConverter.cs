@@ -44,12 +44,14 @@ namespace DBMapper
 		}
 
 		private Dictionary<Type, DbType> typeMapping = null;
+		private readonly object typeMappingLock = new object();
 
 		/// <summary>
-		/// Builds the table lazily on first use; it is filled only once per instance.
+		/// Builds the table lazily on first use, under a lock; it is filled only once per instance.
 		/// </summary>
 		private void initMapping()
 		{
+			lock (typeMappingLock)
 			if (typeMapping == null)
 			{
 				typeMapping = new Dictionary<Type, DbType>();
