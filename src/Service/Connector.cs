@@ -67,22 +67,27 @@ namespace DBMapper.Service
 			get
 			{
 				mut.WaitOne();
-				// Waits in 100 ms steps while a connect is in progress, still holding the mutex.
-				while(IsConnecting)
-					System.Threading.Thread.Sleep(100);
-
-				if(IsDisconnected)
+				try
 				{
-					string err = "";
-					// When Open fails, the error is dropped and the closed connection is still
-					// returned.
-					conn_ = CreateConnection;
-					OpenConnection(conn_, ref err);
+					// Waits in 100 ms steps while a connect is in progress, still holding the mutex.
+					while(IsConnecting)
+						System.Threading.Thread.Sleep(100);
+
+					if(IsDisconnected)
+					{
+						string err = "";
+						// When Open fails, its error is thrown and the next call connects again.
+						conn_ = CreateConnection;
+						if (!OpenConnection(conn_, ref err))
+							throw new Exception(err);
+					}
+					return conn_;
 				}
-				// When CreateConnection or Open throws past this point, the mutex is never
-				// released.
-				mut.ReleaseMutex();
-				return conn_;
+				finally
+				{
+					// Released whether the connection was made or CreateConnection or Open threw.
+					mut.ReleaseMutex();
+				}
 			}
 		}
 
