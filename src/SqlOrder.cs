@@ -69,10 +69,10 @@ namespace DBMapper
 		/// </summary>
 		public SqlOrder<T> Asc(Expression<Func<T,object>> property)
 		{
-			// Replaces any existing next order and returns the new one, so chained calls such as
-			// By(a).Asc(b).Desc(c) grow the list from its tail.
-			next_ = By(property,SqlOrderType.Asc);
-			return next_;
+			// Adds the order after the last one of the chain and returns this one, so chained calls
+			// such as By(a).Asc(b).Desc(c) give a, b and c.
+			Orders[Orders.Count - 1].next_ = By(property,SqlOrderType.Asc);
+			return this;
 		}
 
 		/// <summary>
@@ -80,8 +80,8 @@ namespace DBMapper
 		/// </summary>
 		public SqlOrder<T> Desc(Expression<Func<T,object>> property)
 		{
-			next_ = By(property,SqlOrderType.Desc);
-			return next_;
+			Orders[Orders.Count - 1].next_ = By(property,SqlOrderType.Desc);
+			return this;
 		}
 
 		/// <summary>

@@ -66,9 +66,8 @@ namespace DBMapper.Tests
         public void OrderLimitAndDistinct()
         {
             var query = new SQLQuery<Person>() { Start = 1, Limit = 2 };
-            query.Order = SqlOrder<Person>.By(p => p.Active, SqlOrderType.Desc);
-            query.Order.Asc(p => p.Name);
-            Assert.Equal(new[] { "Cid", "Dan" }, BaseReadFacade<Person>.Reader.List(query).Select(p => p.Name));
+            query.Order = SqlOrder<Person>.By(p => p.Active, SqlOrderType.Desc).Desc(p => p.Age).Asc(p => p.Name);
+            Assert.Equal(new[] { "Dan", "Cid" }, BaseReadFacade<Person>.Reader.List(query).Select(p => p.Name));
 
             query = new SQLQuery<Person>() { Limit = 1 };
             query.Order = SqlOrder<Person>.By(p => p.Age, SqlOrderType.Desc);
