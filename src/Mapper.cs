@@ -191,11 +191,13 @@ namespace DBMapper
 
 			var property = propertyMap[key];
 
+			// A nullable property takes its underlying type, and null is set as it is.
+			var type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
 			// Enums are set from their numeric value, e.g. 2 becomes the enum member with value 2.
-			if (property.PropertyType.IsEnum)
-				value = Enum.ToObject(property.PropertyType, Convert.ToInt64(value));
-			else
-				value = Convert.ChangeType(value, property.PropertyType);
+			if (value != null && type.IsEnum)
+				value = Enum.ToObject(type, Convert.ToInt64(value));
+			else if (value != null)
+				value = Convert.ChangeType(value, type);
 			
 			property.SetValue(item, value, null);
 		}

@@ -70,9 +70,9 @@ namespace DBMapper
 					{
 						if (i > 0)
 							command.Append((type_ == Types.And) ? "AND" : "OR");
-						// Only query_ and values_ of each child are read, so a nested AND/OR child
-						// adds nothing.
-						command.AppendParameters(c.query_, c.values_);
+						// Each child renders itself, so a nested AND/OR child adds its own group.
+						SQLCommand child = c.Create();
+						command.AppendParameters(child.Text, child.Parameters);
 						i++;
 					}
 					command.Append(")");

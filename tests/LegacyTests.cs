@@ -9,7 +9,7 @@ namespace DBMapper.Tests
         public int Id { get; set; }
         public string Name { get; set; }
         public int Age { get; set; }
-        public Kind Kind { get; set; }
+        public Kind? Kind { get; set; }
     }
 
     public class LegacyTests : DbTest
@@ -43,6 +43,10 @@ namespace DBMapper.Tests
             mapper.SetValue(item, "kind_id", 1);
             Assert.Equal(7, item.Id);
             Assert.Equal(Kind.Dog, item.Kind);
+            mapper.SetValue(item, "kind_id", null);
+            mapper.SetValue(item, "Age", null);
+            Assert.Null(item.Kind);
+            Assert.Equal(0, item.Age);
             Assert.Equal(7, mapper.GetValue(item, "Id"));
         }
 
@@ -64,6 +68,14 @@ namespace DBMapper.Tests
             var cmd = new SQLCommand("SELECT Name FROM person WHERE").AppendParameters(either.Text, either.Parameters)
                 .Append("OR").AppendParameters(both.Text, both.Parameters).Append("ORDER BY Name");
             Assert.Equal(new[] { "Ann", "Bob", "Dan" }, Loader.LoadColumn<string>(cmd.CreateCommand(), "Name"));
+
+            var nested = SQLCriteria.AND<LegacyPerson>(
+                SQLCriteria.OR<LegacyPerson>(
+                    SQLCriteria.Where<LegacyPerson>(p => p.Age, SQLCriteria.Operators.More, 35),
+                    SQLCriteria.Where<LegacyPerson>(p => p.Name, SQLCriteria.Operators.Equal, "Dan")),
+                SQLCriteria.Where<LegacyPerson>(p => p.Name, SQLCriteria.Operators.NotEqual, "Bob")).Create();
+            cmd = new SQLCommand("SELECT Name FROM person WHERE").AppendParameters(nested.Text, nested.Parameters);
+            Assert.Equal(new[] { "Dan" }, Loader.LoadColumn<string>(cmd.CreateCommand(), "Name"));
         }
     }
 }
