@@ -21,9 +21,9 @@ namespace DBMapper
 
             // Single throws unless the type maps exactly one identity column.
             string identityField = mapper.Fields.Single(f => mapper.IsIdentity(f));
-            // Items whose identity value is non-null go to the insert list, and the rest go to the
+            // Items whose identity value is null go to the insert list, and the rest go to the
             // update list.
-            var newItems = items.Where(it => mapper.GetValue(it, identityField) != null).ToList();
+            var newItems = items.Where(it => mapper.GetValue(it, identityField) == null).ToList();
             // Contains uses T's equality, so equal duplicates in the list all land on the same
             // side.
             var saved = items.Where(it => !newItems.Contains(it)).ToList();
@@ -38,10 +38,11 @@ namespace DBMapper
                 Dictionary<T, long> idList = new Dictionary<T, long>();
                 foreach (T it in newItems)
                 {
-                    IDbCommand command = factory.InsertWithId(it).CreateCommand(conn, tran);
                     // The insert command ends with SELECT LAST_INSERT_ID(), so the scalar is the
                     // new row's identity.
-                    long id = Convert.ToInt64(command.ExecuteScalar());
+                    long id;
+                    using (IDbCommand command = factory.InsertWithId(it).CreateCommand(conn, tran))
+                        id = Convert.ToInt64(command.ExecuteScalar());
                     if (id > 0)
                         idList[it] = id;
                     else throw new Exception("Wrong id generated");
@@ -63,7 +64,7 @@ namespace DBMapper
             SQLCommandFactory<T> factory = new SQLCommandFactory<T>();
 
             string identityField = mapper.Fields.Single(f => mapper.IsIdentity(f));
-            var newItems = items.Where(it => mapper.GetValue(it, identityField) != null).ToList();
+            var newItems = items.Where(it => mapper.GetValue(it, identityField) == null).ToList();
             var saved = items.Where(it => !newItems.Contains(it)).ToList();
 
             if (saved.Any())

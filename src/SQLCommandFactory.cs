@@ -147,12 +147,12 @@ namespace DBMapper
 
                 AddSelect(dbQuery, join.GetQuery, aliases, true);
 
-                // ON is emitted only for a non-empty list, but the parentheses are rendered
-                // regardless.
+                // ON and its conditions are emitted only for a non-empty list.
                 if (join.OnList.List.Any())
+                {
                     dbQuery.Append("ON");
-
-                RenderCriterias (dbQuery, join.OnList, aliases);
+                    RenderCriterias (dbQuery, join.OnList, aliases);
+                }
             }
         }
 
@@ -256,16 +256,16 @@ namespace DBMapper
                 int cnt = 0;
                 foreach (string f in normalFields)
                 {
-                    // The text is literally "arg=@arg", and SQLCommand.Append receives the name
-                    // and value alongside it.
-                    dbQuery.Append((cnt++ > 0 ? "," : "") + "arg=@arg", "arg", mapper.GetValue(it, f));
+                    // The text is "`f`=@arg", and SQLCommand.Append receives the name and value
+                    // alongside it.
+                    dbQuery.Append((cnt++ > 0 ? "," : "") + string.Format("`{0}`=@arg", f), "arg", mapper.GetValue(it, f));
                 }
 
                 dbQuery.Append("WHERE");
                 cnt = 0;
 
                 foreach (string f in identityFields)
-                    dbQuery.Append((cnt++ > 0 ? "," : "") + "arg=@arg", "arg", mapper.GetValue(it, f));
+                    dbQuery.Append((cnt++ > 0 ? "AND " : "") + string.Format("`{0}`=@arg", f), "arg", mapper.GetValue(it, f));
 
                 dbQuery.Append(";");
             }
@@ -387,6 +387,9 @@ namespace DBMapper
 
         public SQLCommand InsertOnDuplicateUpdate(List<T> items)
         {
+            if (!items.Any())
+                return new SQLCommand();
+
             SQLCommand dbQuery = Insert(items);
 
             Mapper<T> mapper = MapperStorage.Get<T>();

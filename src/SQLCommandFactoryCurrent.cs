@@ -83,6 +83,8 @@ namespace DBMapper
         /// </summary>
         public SQLCommand InsertOnDuplicateUpdate<T>(List<T> items, params Expression<Func<T, object>>[] columns) where T : new()
         {
+            if (!items.Any())
+                return new SQLCommand();
             BaseMap<T> map = MapStorage.Get<T>();
             MappedProperty[] fields = map.ToColumns(columns);
             if (!fields.Any())
