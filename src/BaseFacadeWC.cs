@@ -46,8 +46,8 @@ namespace DBMapper
         public virtual void Delete(IDbConnection conn, IDbTransaction tran, SQLQuery<T> query)
         {
             var inserter = SQLCommandFactory.Current.Delete(query);
-            var cmd = inserter.CreateCommand(conn, tran);
-            cmd.ExecuteNonQuery();
+            using (var cmd = inserter.CreateCommand(conn, tran))
+                cmd.ExecuteNonQuery();
         }
     }
 }

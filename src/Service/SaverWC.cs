@@ -75,10 +75,11 @@ namespace DBMapper.Service
                     Dictionary<T, long> idList = new Dictionary<T, long>();       
                     foreach (var t in newItems)
                     {
-                        IDbCommand cmd = cf.InsertWithId(t).CreateCommand(conn, tran);
                         // The id returned by the insert must be positive; zero or a negative value
                         // aborts the whole batch.
-                        long id = Convert.ToInt64(cmd.ExecuteScalar());
+                        long id;
+                        using (IDbCommand cmd = cf.InsertWithId(t).CreateCommand(conn, tran))
+                            id = Convert.ToInt64(cmd.ExecuteScalar());
                         if (id > 0)
                             idList[t] = id;
                         else
@@ -116,7 +117,6 @@ namespace DBMapper.Service
             List<T> newItems = items.Where(it => mapper.IsDefaultValue(it, identityField.Property)).ToList();  
             List<T> oldItems = items.Where(it => !newItems.Contains(it)).ToList();  
             int prog = 0;
-            int count = items.Count;
 
             
             if (progress != null)
@@ -133,9 +133,9 @@ namespace DBMapper.Service
                         for (int i = 0; i < count1; i += st)
                         {                            
                             cf.Update(oldItems.Skip(i).Take(st).ToList(), updatedColumns).CreateCommand(conn, tran).ExecuteNonQuery();                                
-                            // Clamped so that a final partial chunk never reports more than the
-                            // total.
-                            prog = Math.Min(prog + st, count);
+                            // Counts the rows of this chunk, which are fewer than step in a final
+                            // partial chunk.
+                            prog += Math.Min(st, count1 - i);
                             if (progress != null)
                             {
                                 // The message's denominator is this group's size, while the
@@ -159,7 +159,7 @@ namespace DBMapper.Service
                                 cf.Insert(newItems.Skip(i).Take(st).ToList(), updatedColumns).CreateCommand(conn, tran).ExecuteNonQuery();
                             else
                                 cf.InsertOnDuplicateUpdate(newItems.Skip(i).Take(st).ToList(), updatedColumns).CreateCommand(conn, tran).ExecuteNonQuery();
-                            prog = Math.Min(prog + st, count);
+                            prog += Math.Min(st, count2 - i);
                             if (progress != null)
                             {
                                 progress.Message(string.Format("{0} from {1}", prog, count2));
