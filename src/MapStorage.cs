@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -6,12 +7,13 @@ using System.Reflection;
 namespace DBMapper
 {
     /// <summary>
-    /// Process-wide registry of maps; its collections are not synchronized.
+    /// Process-wide registry of maps; the maps are kept in a concurrent dictionary, the assembly list
+    /// is not synchronized.
     /// </summary>
     public static class MapStorage 
     {
         private static List<Assembly> mapAssemblies = new List<Assembly>();
-        private static Dictionary<Type, IMap> maps = new Dictionary<Type, IMap>();
+        private static ConcurrentDictionary<Type, IMap> maps = new ConcurrentDictionary<Type, IMap>();
 
         public static object GetPropertyValue(object item, string name)
         {
@@ -49,7 +51,7 @@ namespace DBMapper
 
         private static void Add(Type type, IMap map)
         {
-            maps.Add(type, map);
+            maps.TryAdd(type, map);
         }
         public static string Table<T>() where T : new()
         {
@@ -112,7 +114,7 @@ namespace DBMapper
                 IMap map = Activator.CreateInstance(mapType) as IMap;
                 if (map == null)
                     throw new Exception(mapType.Name + " is not Map");
-                // A racing Init for the same type can make Add throw on the duplicate key.
+                // A racing Init for the same type keeps the map added first.
                 Add(type, map);
             }
         }
