@@ -56,7 +56,8 @@ namespace DBMapper.Service
         }
          public static void Delete<T>(IDbConnection conn, IDbTransaction tran, SQLQuery<T> query) where T : new()
         {
-            SQLCommandFactory.Current.Delete(query).CreateCommand(conn, tran).ExecuteNonQuery();
+            using (var cmd = SQLCommandFactory.Current.Delete(query).CreateCommand(conn, tran))
+                cmd.ExecuteNonQuery();
         }
 
     }
