@@ -45,8 +45,8 @@ namespace DBMapper
         /// </summary>
         public virtual void Delete(IDbConnection conn, IDbTransaction tran, SQLQuery<T> query)
         {
-            var inserter = SQLCommandFactory.Current.Delete(query);
-            using (var cmd = inserter.CreateCommand(conn, tran))
+            var command = SQLCommandFactory.Current.Delete(query);
+            using (var cmd = command.CreateCommand(conn, tran))
                 cmd.ExecuteNonQuery();
         }
     }

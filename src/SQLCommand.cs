@@ -22,8 +22,8 @@ namespace DBMapper
 		public static SQLCommand Combine(params SQLCommand[] commands)
 		{			
 			SQLCommand com = new SQLCommand();
-			foreach(SQLCommand i in commands)
-				com.AppendParameters(i.Text.Trim(new char[]{';'}) + ";",i.Parameters);
+			foreach(SQLCommand command in commands)
+				com.AppendParameters(command.Text.Trim(new char[]{';'}) + ";",command.Parameters);
 			return com;
 		}
 
@@ -121,11 +121,11 @@ namespace DBMapper
 
 			foreach (KeyValuePair<string, object> p in param)
 			{
-				IDbDataParameter param1 = cmd.CreateParameter();
-				param1.DbType = DataTypeConverter.Current.GetDBType(p.Value);
-				param1.Value = p.Value;
-				param1.ParameterName = p.Key;
-				cmd.Parameters.Add(param1);
+				IDbDataParameter parameter = cmd.CreateParameter();
+				parameter.DbType = DataTypeConverter.Current.GetDBType(p.Value);
+				parameter.Value = p.Value;
+				parameter.ParameterName = p.Key;
+				cmd.Parameters.Add(parameter);
 			}
 
 			return cmd;
@@ -149,11 +149,11 @@ namespace DBMapper
 
 			foreach (KeyValuePair<string, object> p in params_)
 			{
-				IDbDataParameter param1 = cmd.CreateParameter();
-				param1.DbType = DataTypeConverter.Current.GetDBType(p.Value);
-				param1.Value = p.Value;
-				param1.ParameterName = p.Key;
-				cmd.Parameters.Add(param1);
+				IDbDataParameter parameter = cmd.CreateParameter();
+				parameter.DbType = DataTypeConverter.Current.GetDBType(p.Value);
+				parameter.Value = p.Value;
+				parameter.ParameterName = p.Key;
+				cmd.Parameters.Add(parameter);
 			}
 
 			return cmd;

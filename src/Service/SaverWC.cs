@@ -110,11 +110,11 @@ namespace DBMapper.Service
         /// </summary>
         static void FastSave<T>(List<T> items, IDbConnection conn, IDbTransaction tran, int? step, bool onDuplicateUpdate, IProgress progress = null, params System.Linq.Expressions.Expression<Func<T, object>>[] updatedColumns) where T : new()
         {           
-            BaseMap<T> mapper = MapStorage.Get<T>();
+            BaseMap<T> map = MapStorage.Get<T>();
             SQLCommandFactory cf = SQLCommandFactory.Current;
-            MappedProperty identityField = mapper.Columns.Single(f=>f.IsIdentity);
+            MappedProperty identityField = map.Columns.Single(f=>f.IsIdentity);
 
-            List<T> newItems = items.Where(it => mapper.IsDefaultValue(it, identityField.Property)).ToList();  
+            List<T> newItems = items.Where(it => map.IsDefaultValue(it, identityField.Property)).ToList();  
             List<T> oldItems = items.Where(it => !newItems.Contains(it)).ToList();  
             int prog = 0;
 
@@ -125,22 +125,22 @@ namespace DBMapper.Service
             {                
                     if (oldItems.Any())
                     {
-                        int count1 = oldItems.Count;   
+                        int oldCount = oldItems.Count;   
                         // A step of zero or less would keep the loop from ever advancing, so step
                         // must be positive.
-                        int st = step.HasValue ? step.Value : count1;                     
+                        int st = step.HasValue ? step.Value : oldCount;                     
 
-                        for (int i = 0; i < count1; i += st)
+                        for (int i = 0; i < oldCount; i += st)
                         {                            
                             cf.Update(oldItems.Skip(i).Take(st).ToList(), updatedColumns).CreateCommand(conn, tran).ExecuteNonQuery();                                
                             // Counts the rows of this chunk, which are fewer than step in a final
                             // partial chunk.
-                            prog += Math.Min(st, count1 - i);
+                            prog += Math.Min(st, oldCount - i);
                             if (progress != null)
                             {
                                 // The message's denominator is this group's size, while the
                                 // progress value counts across both groups.
-                                progress.Message(string.Format("{0} from {1}", prog, count1));
+                                progress.Message(string.Format("{0} from {1}", prog, oldCount));
                                 progress.Progress(prog);
                             }
                         }
@@ -148,10 +148,10 @@ namespace DBMapper.Service
 
                     if (newItems.Any())
                     {
-                        int count2 = newItems.Count;
-                        int st = step.HasValue ? step.Value : count2;          
+                        int newCount = newItems.Count;
+                        int st = step.HasValue ? step.Value : newCount;          
                
-                        for (int i = 0; i < count2; i += st)
+                        for (int i = 0; i < newCount; i += st)
                         {
                             // onDuplicateUpdate selects an upsert for new rows; updatedColumns is
                             // passed to both the insert and the update builders.
@@ -159,10 +159,10 @@ namespace DBMapper.Service
                                 cf.Insert(newItems.Skip(i).Take(st).ToList(), updatedColumns).CreateCommand(conn, tran).ExecuteNonQuery();
                             else
                                 cf.InsertOnDuplicateUpdate(newItems.Skip(i).Take(st).ToList(), updatedColumns).CreateCommand(conn, tran).ExecuteNonQuery();
-                            prog += Math.Min(st, count2 - i);
+                            prog += Math.Min(st, newCount - i);
                             if (progress != null)
                             {
-                                progress.Message(string.Format("{0} from {1}", prog, count2));
+                                progress.Message(string.Format("{0} from {1}", prog, newCount));
                                 progress.Progress(prog);
                             }
                         }

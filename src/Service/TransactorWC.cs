@@ -107,14 +107,14 @@ namespace DBMapper.Service
              // If a transaction is already open on the current connector, the process joins it:
              // this call neither commits nor rolls back and leaves that to the outer owner, so
              // nested calls share a single transaction.
-             bool complex = Connector.Current.Transaction != null;
+             bool nested = Connector.Current.Transaction != null;
                         
              try
              {       
-                if(!complex)    
+                if(!nested)    
                     Connector.Current.BeginTransaction(level);               
                 result = process();   
-                if(!complex)    
+                if(!nested)    
                     Connector.Current.Commit();     
                    
                 return true; 
@@ -123,7 +123,7 @@ namespace DBMapper.Service
              {
                  // Only the owner of the transaction rolls back; when joined, the exception is
                  // just reported to the outer caller, who decides.
-                 if(!complex)    
+                 if(!nested)    
                      Connector.Current.Rollback();  
                  exception = ex;  
              }
@@ -152,23 +152,23 @@ namespace DBMapper.Service
          public static bool Run(InTranProcess process, out Exception exception, IsolationLevel? level = null)
          {                   
              exception = null;
-             bool complex = Connector.Current.Transaction != null;
+             bool nested = Connector.Current.Transaction != null;
             
              try
              {
-                if(!complex)  
+                if(!nested)  
                     Connector.Current.BeginTransaction(level);
 
                   process();   
                 
-                if(!complex)  
+                if(!nested)  
                    Connector.Current.Commit();   
 
                 return true; 
              }
              catch (Exception ex)
              { 
-                  if(!complex)  
+                  if(!nested)  
                      Connector.Current.Rollback();  
                  exception = ex; 
              }
