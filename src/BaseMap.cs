@@ -188,8 +188,7 @@ namespace DBMapper
 
         private void BuildIndex(bool force = false)
         {
-            // Non-short-circuit | here; the result is the same as with ||.
-            if (!isIndexed | force)
+            if (!isIndexed || force)
             {
                 byColumn.Clear();
                 byPropertyName.Clear();

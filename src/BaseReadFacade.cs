@@ -30,8 +30,7 @@ namespace DBMapper
             // Both the connection and the transaction are null; CreateCommand is left to supply
             // the connection itself.
             var cmd = command.CreateCommand(null, null);
-            var result = Loader.LoadList<T>(cmd);
-            return result;
+            return Loader.LoadList<T>(cmd);
         }
 
     }

@@ -32,8 +32,7 @@ namespace DBMapper
             // No transaction is passed, so the select runs outside any transaction the caller has
             // open.
             var cmd = command.CreateCommand(conn, null);
-            var result = Loader.LoadList<T>(cmd);
-            return result;
+            return Loader.LoadList<T>(cmd);
         }
     }
 }

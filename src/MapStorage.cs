@@ -45,8 +45,7 @@ namespace DBMapper
 
         public static void AddAssembly(Type t)
         {
-            var asm = Assembly.GetAssembly(t);
-            AddAssembly(asm);
+            AddAssembly(Assembly.GetAssembly(t));
         }
 
         private static void Add(Type type, IMap map)

@@ -31,9 +31,7 @@ namespace DBMapper
 
 		public string GetField(PropertyInfo property)
 		{
-			var key = getKey(property);
-
-			return key;
+			return getKey(property);
 		}
 		public string DBTable
 		{
@@ -91,7 +89,7 @@ namespace DBMapper
 
 		public PropertyInfo getProperty(Expression<Func<T, Object>> property)
 		{
-			var lambda = property as LambdaExpression;
+			LambdaExpression lambda = property;
 			if (lambda == null)
 				throw new ArgumentNullException("method");
 
@@ -119,7 +117,7 @@ namespace DBMapper
 
 		public PropertyInfo getProperty<VAL>(Expression<Func<T, VAL>> property)
 		{
-			var lambda = property as LambdaExpression;
+			LambdaExpression lambda = property;
 			if (lambda == null)
 				throw new ArgumentNullException("method");
 

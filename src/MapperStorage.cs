@@ -18,7 +18,7 @@ namespace DBMapper
 		public static IMapper Get(Type type)
 		{
 			// A missing type throws rather than returning null, so callers need no null check.
-			var mapper = mappers.ContainsKey(type) ? mappers[type] : (IMapper)null;
+			var mapper = mappers.ContainsKey(type) ? mappers[type] : null;
 			if (mapper == null)
 				throw new Exception(string.Format("DB Mapper for class {0} is not found", type.Name));
 
@@ -28,7 +28,7 @@ namespace DBMapper
 		public static Mapper<T> Get<T>() where T : new()
 		{
 			var type = typeof(T);
-			var mapper = mappers.ContainsKey(type) ? mappers[type] : (IMapper)null;
+			var mapper = mappers.ContainsKey(type) ? mappers[type] : null;
 			if (mapper == null)
 				throw new Exception(string.Format("DB Mapper for class {0} is not found", type.Name));
 

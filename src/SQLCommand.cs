@@ -170,16 +170,14 @@ namespace DBMapper
 				// key first becomes a GUID so that new names such as "arg1" cannot clash with keys
 				// still waiting to be replaced.
 				List<string> keys = args.Keys.OrderByDescending(x => x.Length).ToList();
-				foreach (string k in keys)
+				foreach (string key in keys)
 				{
-					string key = k;
 					data[key] = Guid.NewGuid().ToString();
 					sql = sql.Replace("@" + key, "@" + data[key]);
 				}
 
 				foreach (KeyValuePair<string, string> d in data)
 				{
-					string key = d.Key;
 					// argIndex only grows, so fragments appended or prepended later get unique
 					// names; for example, two fragments each using "@id" become "@arg0" and
 					// "@arg1".
